@@ -1,5 +1,4 @@
 using CyrolinFunction;
-using CyrolinLogger;
 using Models;
 using Newtonsoft.Json;
 using System;

@@ -5,6 +5,8 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using pelreRex.Models;
+using Models;
+using CyrolinFunction;
 using pelreRex.Push;
 using System.Web;
 using System.Web.Helpers;
