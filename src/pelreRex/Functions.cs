@@ -2718,7 +2718,7 @@ namespace pelreRex
                                 message = message + DynamicTextlst.Where(o => o.Functions == "OnTrack" && o.IsLatin == isLatinText).FirstOrDefault().CurrentText;
                                 message = message.Replace("{SumOf}", Convert.ToInt64(Sum).ToString());
                             }
-                            else if (Weekcount >= (1.25) && Weekcount <= (CountNeeded * 1.5))
+                            else if (Weekcount >= (CountNeeded * 1.25) && Weekcount <= (CountNeeded * 1.5))
                             {
                                 if (DynamicTextlst.Where(o => o.Functions == "Keepituptoreach" && o.IsLatin == isLatinText).FirstOrDefault() != null)
                                 {
