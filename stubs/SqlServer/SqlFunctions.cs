@@ -86,7 +86,7 @@ namespace SqlServer
         }
     }
 
-    // FORMAT(value, '.NET format string'), invariant culture.
+    // FORMAT(date, '.NET format string'), invariant culture.
     [SqliteFunction(Name = "FORMAT", Arguments = 2, FuncType = FunctionType.Scalar)]
     class Format : Scalar
     {
@@ -94,14 +94,11 @@ namespace SqlServer
         {
             if (args[0] is DBNull)
                 return DBNull.Value;
-            string format = Convert.ToString(args[1]);
-            if (args[0] is long || args[0] is double)
-                return ((IFormattable)args[0]).ToString(format, CultureInfo.InvariantCulture);
-            return SqlFunctions.ParseDate(args[0]).ToString(format, CultureInfo.InvariantCulture);
+            return SqlFunctions.ParseDate(args[0]).ToString(Convert.ToString(args[1]), CultureInfo.InvariantCulture);
         }
     }
 
-    // CONVERT('type', value): date types give date text, integer types a number, the rest text.
+    // CONVERT('type', value): date types give date text, the rest text.
     [SqliteFunction(Name = "CONVERT", Arguments = 2, FuncType = FunctionType.Scalar)]
     class ConvertTo : Scalar
     {
@@ -112,8 +109,6 @@ namespace SqlServer
                 return DBNull.Value;
             if (type.Contains("date"))
                 return SqlFunctions.DateText(SqlFunctions.ParseDate(args[1]));
-            if (type.EndsWith("int"))
-                return Convert.ToInt64(args[1], CultureInfo.InvariantCulture);
             return Sql.Text(args[1]);
         }
     }
