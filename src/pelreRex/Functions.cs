@@ -75,6 +75,7 @@ namespace pelreRex
                 Cmd.Parameters.AddWithValue("@Description", Text);
                 Cmd.Parameters.AddWithValue("@DateLog", strNow);
                 Cmd.ExecuteNonQuery();
+                logConn.Close();
                 return true;
             }
             catch (Exception exception)
@@ -119,6 +120,7 @@ namespace pelreRex
                 Cmd.Parameters.AddWithValue("@Description", exception.Message);
                 Cmd.Parameters.AddWithValue("@DateLog", strNow);
                 Cmd.ExecuteNonQuery();
+                logConn.Close();
 
 
                 return true;
@@ -159,6 +161,7 @@ namespace pelreRex
                 Cmd.Parameters.AddWithValue("@Text", Description);
                 Cmd.Parameters.AddWithValue("@strNow", strNow);
                 Cmd.ExecuteNonQuery();
+                logConn.Close();
                 return true;
             }
             catch (Exception ex)

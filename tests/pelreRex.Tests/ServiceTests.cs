@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace pelreRex.Tests
@@ -93,6 +94,15 @@ namespace pelreRex.Tests
             service.WorkProcess(null, EventArgs.Empty);
             Assert.Contains("PROCESS: OUT isProcessON = False", Logs());
             Assert.Equal(new[] { "" }, Column("select DateNotified from users_Ambassador"));
+        }
+
+        [Fact]
+        public async Task LogConnectionsAreClosedSoTicksGoOn()
+        {
+            Task ticks = Task.Run(() => { for (int i = 0; i < 40; i++) service.WorkProcess(null, EventArgs.Empty); });
+            Assert.Same(ticks, await Task.WhenAny(ticks, Task.Delay(TimeSpan.FromMinutes(1))));
+            Assert.InRange(Column("select id from Ambassador_Logs").Count, 120, int.MaxValue);
+            Assert.Contains("PROCESS: OUT isProcessON = True NEXT TICK = 41 IN", Logs());
         }
 
         [Fact]
