@@ -45,8 +45,7 @@ namespace pelreRex
             }
             catch (Exception ex)
             {
-                // Only the inner exception is logged, which may be null.
-                function.InsertErrorLogs("Error Log Ambassador", ex.InnerException);
+                function.InsertErrorLogs("Error Log Ambassador", ex.InnerException ?? ex);
             }
         }
 
@@ -60,7 +59,7 @@ namespace pelreRex
             }
             catch (Exception ex)
             {
-                function.InsertErrorLogs("Error Log OnStart", ex.InnerException);
+                function.InsertErrorLogs("Error Log OnStart", ex.InnerException ?? ex);
                 timer.Enabled = false;
             }        
         }
@@ -74,7 +73,7 @@ namespace pelreRex
             }
             catch (Exception ex)
             {
-                function.InsertErrorLogs("Error Log OnStop", ex.InnerException);
+                function.InsertErrorLogs("Error Log OnStop", ex.InnerException ?? ex);
                 timer.Enabled = false;
             }
         }
@@ -115,8 +114,9 @@ namespace pelreRex
             }
             catch (Exception ex)
             {
-                // On an exception the timer is not re-enabled and tick is not advanced.
-                function.InsertErrorLogs("Error Log Ambassador Process", ex.InnerException);
+                // On an exception the timer is re-enabled with its last interval; tick is not advanced.
+                function.InsertErrorLogs("Error Log Ambassador Process", ex.InnerException ?? ex);
+                timer.Enabled = true;
             }
         }
 
@@ -315,7 +315,7 @@ namespace pelreRex
 
             catch (Exception ex)
             {
-                function.InsertErrorLogs("Error Log WorkProcess", ex.InnerException);
+                function.InsertErrorLogs("Error Log WorkProcess", ex.InnerException ?? ex);
             }
 
             finally

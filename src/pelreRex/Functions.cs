@@ -196,10 +196,10 @@ namespace pelreRex
         /// </summary>
         public bool ExecuteQuery(string Query)
         {
-
+            SqlConnection conn = null;
             try
             {
-                SqlConnection conn = new SqlConnection(connection);
+                conn = new SqlConnection(connection);
                 
                 SqlCommand Cmd = new SqlCommand(Query, conn);
 
@@ -215,6 +215,10 @@ namespace pelreRex
             }
             catch (Exception ex)
             {
+                if (conn != null)
+                {
+                    conn.Close();
+                }
                 Functions functions = new Functions();
                 functions.InsertErrorLogs("Error Log", ex);
                 return false;
@@ -1572,6 +1576,10 @@ namespace pelreRex
                 {
                     tran.Rollback();
                 }
+                if (conn != null)
+                {
+                    conn.Close();
+                }
 
                 InsertErrorLogs("PushTransactions", ex);
 
@@ -1599,7 +1607,7 @@ namespace pelreRex
         /// </summary>
         public Boolean UpdateUserBalance(List<Users> Userslst)
         {
-
+            SqlConnection conn = null;
             try
             {
 
@@ -1629,8 +1637,6 @@ namespace pelreRex
                 InsertLogs("UpdateUserBalance", "parameters: " + serializeToJSON(parameters));
 
                 SqlCommand com = null;
-
-                SqlConnection conn = null;
 
                 SqlTransaction tran = null;
 
@@ -1693,6 +1699,7 @@ namespace pelreRex
                 {
                     tran.Rollback();
                     InsertLogs("UpdateUserBalance", " PushTransactions RolledBack");
+                    conn.Close();
                     return false;
                 }
 
@@ -1703,9 +1710,10 @@ namespace pelreRex
             }
             catch (Exception ex)
             {
-
-
-
+                if (conn != null)
+                {
+                    conn.Close();
+                }
                 InsertErrorLogs("UpdateUserBalance", ex);
 
                 return false;
@@ -2252,12 +2260,13 @@ namespace pelreRex
         {
             try
             {
-                // The running sum starts at the new amount and grows across every transaction in
-                // sorted order, including ones outside the window being checked. Returns "" when
-                // no limit trips and "error" on exception.
+                // The running sum starts at the new amount and grows from the newest transaction
+                // back, so at a transaction inside a window it holds only credits inside that
+                // window. Returns "" when no limit trips and "error" on exception.
                 decimal sum = amount;
                 String status = "";
                 transactions.Sort();
+                transactions.Reverse();
                 InsertLogs("CheckCreditLimits", "Transactions : " + serializeToJSON(transactions) + ", amount = " + amount + ", wallet : " + serializeToJSON(wallet));
 
 
@@ -2265,9 +2274,7 @@ namespace pelreRex
                 {
                     sum = sum + transactions[i].CrAmount;
 
-                    // Monthly is checked first. Any transaction inside the last day or week is
-                    // also inside the last month, so the weekly and daily checks only run when the
-                    // monthly limit is 0, and daily only when weekly is 0 too.
+                    // Each limit that is set is checked for every transaction inside its window.
                     if (wallet.MaxMonthlyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddMonths(-1))
                     {
                         if (sum > wallet.MaxMonthlyAmountReceived)
@@ -2277,7 +2284,7 @@ namespace pelreRex
                         }
 
                     }
-                    else if (wallet.MaxWeeklyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-7))
+                    if (wallet.MaxWeeklyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-7))
                     {
                         if (sum > wallet.MaxWeeklyAmountReceived)
                         {
@@ -2286,7 +2293,7 @@ namespace pelreRex
                         }
 
                     }
-                    else if (wallet.MaxDailyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-1))
+                    if (wallet.MaxDailyAmountReceived != 0 && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-1))
                     {
                         if (sum > wallet.MaxDailyAmountReceived)
                         {
@@ -3173,7 +3180,7 @@ namespace pelreRex
                         UserMaster.UserID = (rdr["UserID"] == DBNull.Value ? "0" : rdr["UserID"].ToString());
                         UserMaster.Model = (rdr["Model"] == DBNull.Value ? "" : rdr["Model"].ToString());
                         UserMaster.Token = (rdr["Token"] == DBNull.Value ? "" : rdr["Token"].ToString());
-                        UserMaster.isLatinText = (rdr["isLatinText"] == null ? (byte)0 : Convert.ToByte(rdr["isLatinText"].ToString()));
+                        UserMaster.isLatinText = (rdr["isLatinText"] == DBNull.Value ? (byte)0 : Convert.ToByte(rdr["isLatinText"].ToString()));
                         // A null gender defaults to "Male".
                         UserMaster.Gender = (rdr["Gender"] == DBNull.Value ? "Male" : rdr["Gender"].ToString());
 

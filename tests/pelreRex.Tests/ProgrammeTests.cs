@@ -54,6 +54,16 @@ namespace pelreRex.Tests
         }
 
         [Fact]
+        public void ReminderReachesMemberWithoutLanguageSetting()
+        {
+            Member(101, 10);
+            Sql("update User_master set isLatinText = null");
+            Payment(101, 201, 1);
+            Tick();
+            Assert.StartsWith("Yesterday 1, this week 1, so far 1 actions", Pushed(1)["101"]);
+        }
+
+        [Fact]
         public void DayFourteenDropsOnlyWhenBothWeeksFallShort()
         {
             Member(111, 14);

@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Threading.Tasks;
+using System.Timers;
 using Xunit;
 
 namespace pelreRex.Tests
@@ -48,6 +50,15 @@ namespace pelreRex.Tests
             Sql("delete from Ambassador_Config");
             service.WorkProcess(null, EventArgs.Empty);
             Assert.Contains("ERROR: Couldnt get Ambassador configuration-Didnt Run The Service  NEXT TICK = 2 IN 60000 ms", Logs());
+        }
+
+        [Fact]
+        public void TickThatFailsLeavesTheTimerRunning()
+        {
+            Sql("update Ambassador_Config set srv_MsTimeDelay = -1");
+            service.WorkProcess(null, EventArgs.Empty);
+            Timer timer = (Timer)typeof(Ambassador).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+            Assert.True(timer.Enabled);
         }
 
         [Fact]

@@ -84,7 +84,7 @@ create table User_master (
     MobileNo varchar(20),
     Model varchar(100),
     Token varchar(400),
-    isLatinText tinyint not null default 1
+    isLatinText tinyint default 1
 )
 GO
 
