@@ -2501,8 +2501,8 @@ namespace pelreRex
                         // Weekof counts days back from today, so (D-7, D] is the first week after
                         // treatment and (D-14, D-7] the second. For D = 14 these are days 8..14
                         // and 1..7 ago.
-                        List<k<string, string>> firstWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 7) && o.Weekof <= DiffrenceFromTreatment).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
-                        List<k<string, string>> SecondWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 14) && o.Weekof <= (DiffrenceFromTreatment - 7)).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                        List<ActionKey<string, string>> firstWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 7) && o.Weekof <= DiffrenceFromTreatment).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                        List<ActionKey<string, string>> SecondWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 14) && o.Weekof <= (DiffrenceFromTreatment - 7)).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
 
                         InsertLogs("PushUserNotification", "UserID: " + user + ",firstWeek: " + serializeToJSON(firstWeek) + ",Count: " + firstWeek.Count());
                         InsertLogs("PushUserNotification", "UserID: " + user + ",SecondWeek: " + serializeToJSON(SecondWeek) + ",Count: " + SecondWeek.Count());
@@ -2530,10 +2530,10 @@ namespace pelreRex
                     else if (DiffrenceFromTreatment == 21)
                     {
                         InsertLogs("PushUserNotification", "UserID: " + user + "Diffrence 3 weeks");
-                        List<k<string, string>> firstWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 7) && o.Weekof <= DiffrenceFromTreatment).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
-                        List<k<string, string>> SecondWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 14) && o.Weekof <= (DiffrenceFromTreatment - 7)).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                        List<ActionKey<string, string>> firstWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 7) && o.Weekof <= DiffrenceFromTreatment).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                        List<ActionKey<string, string>> SecondWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 14) && o.Weekof <= (DiffrenceFromTreatment - 7)).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
 
-                        List<k<string, string>> ThirdWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 21) && o.Weekof <= (DiffrenceFromTreatment - 14)).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                        List<ActionKey<string, string>> ThirdWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 21) && o.Weekof <= (DiffrenceFromTreatment - 14)).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
                         InsertLogs("PushUserNotification", "UserID: " + user + ",firstWeek: " + serializeToJSON(firstWeek) + ",Count: " + firstWeek.Count());
                         InsertLogs("PushUserNotification", "UserID: " + user + ",SecondWeek: " + serializeToJSON(SecondWeek) + ",Count: " + SecondWeek.Count());
                         InsertLogs("PushUserNotification", "UserID: " + user + ",thirdWeek: " + serializeToJSON(ThirdWeek) + ",Count: " + ThirdWeek.Count());
@@ -2582,7 +2582,7 @@ namespace pelreRex
                         Boolean noInteractionWeek = false;
 
                         // Weekof 1 is yesterday.
-                        List<k<string, string>> Yesterday = ListofActions.Where(o => o.Weekof == 1).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                        List<ActionKey<string, string>> Yesterday = ListofActions.Where(o => o.Weekof == 1).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
 
                         // DayFromWeek is the day within the current 7-day block, i.e. D % 7 for
                         // non-negative D. For D = 10 it is 3; for D = 14 it is 0, which becomes 7
@@ -2595,11 +2595,11 @@ namespace pelreRex
                         }
                         // The current week covers days 2 up to DayFromWeek ago; yesterday is
                         // handled separately.
-                        List<k<string, string>> Week = ListofActions.Where(o => o.Weekof > 1 && o.Weekof <= DayFromWeek).Select(m => new k<string, string>(m.TotalTran, m.Description))
+                        List<ActionKey<string, string>> Week = ListofActions.Where(o => o.Weekof > 1 && o.Weekof <= DayFromWeek).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description))
                                                 .Distinct().ToList();
 
                         //Get Yesterday Action
-                        List<k<string, string>> YesterdayOnly = Yesterday.Where(o => !Week.Any(x => x.Description == o.Description && x.TotalTran == o.TotalTran)).ToList();
+                        List<ActionKey<string, string>> YesterdayOnly = Yesterday.Where(o => !Week.Any(x => x.Description == o.Description && x.TotalTran == o.TotalTran)).ToList();
                         // Actions from yesterday that also appear earlier in this week are counted
                         // once, inside Week. INVITATION weighs 3 here; SUPERMARKETCY gets no
                         // bonus. Weekcount includes yesterday.
@@ -2615,21 +2615,21 @@ namespace pelreRex
                             {
                                 // At a week boundary before day 14, all days since treatment
                                 // count.
-                                List<k<string, string>> Months = ListofActions.Where(o => o.Weekof > 0 && o.Weekof <= DiffrenceFromTreatment).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                                List<ActionKey<string, string>> Months = ListofActions.Where(o => o.Weekof > 0 && o.Weekof <= DiffrenceFromTreatment).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
                                 Monthcount = (Months.Count()) + ((Months.Where(o => o.Description.ToUpper() == "INVITATION")).ToList().Count()) * 2;
                             }
                             else
                             {
                                 // Mid-week before day 14, only days before the current block count
                                 // here.
-                                List<k<string, string>> Months = ListofActions.Where(o => o.Weekof > DayFromWeek && o.Weekof <= DiffrenceFromTreatment).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                                List<ActionKey<string, string>> Months = ListofActions.Where(o => o.Weekof > DayFromWeek && o.Weekof <= DiffrenceFromTreatment).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
                                 Monthcount = (Months.Count()) + ((Months.Where(o => o.Description.ToUpper() == "INVITATION")).ToList().Count()) * 2;
                             }
                         }
                         else if (DiffrenceFromTreatment >= 14 && DiffrenceFromTreatment < 21)
                         {
-                            List<k<string, string>> firstWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 7) && o.Weekof <= DiffrenceFromTreatment).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
-                            List<k<string, string>> SecondWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 14) && o.Weekof <= (DiffrenceFromTreatment - 7)).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                            List<ActionKey<string, string>> firstWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 7) && o.Weekof <= DiffrenceFromTreatment).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                            List<ActionKey<string, string>> SecondWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 14) && o.Weekof <= (DiffrenceFromTreatment - 7)).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
                             int Allfw = firstWeek.Count();
                             int AllSw = SecondWeek.Count();
 
@@ -2644,9 +2644,9 @@ namespace pelreRex
                         }
                         else if (DiffrenceFromTreatment >=21)
                         {
-                            List<k<string, string>> firstWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 7) && o.Weekof <= DiffrenceFromTreatment).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
-                            List<k<string, string>> SecondWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 14) && o.Weekof <= (DiffrenceFromTreatment - 7)).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
-                            List<k<string, string>> ThirdWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 21) && o.Weekof <= (DiffrenceFromTreatment - 14)).Select(m => new k<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                            List<ActionKey<string, string>> firstWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 7) && o.Weekof <= DiffrenceFromTreatment).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                            List<ActionKey<string, string>> SecondWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 14) && o.Weekof <= (DiffrenceFromTreatment - 7)).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
+                            List<ActionKey<string, string>> ThirdWeek = ListofActions.Where(o => o.Weekof > (DiffrenceFromTreatment - 21) && o.Weekof <= (DiffrenceFromTreatment - 14)).Select(m => new ActionKey<string, string>(m.TotalTran, m.Description)).Distinct().ToList();
 
                             int Allfw = firstWeek.Count();
                             int AllSw = SecondWeek.Count();

@@ -5,12 +5,12 @@ namespace pelreRex.Models
     /// <summary>
     /// A (TotalTran, Description) pair with value equality, so Distinct drops repeats.
     /// </summary>
-    public class k<T1, T2>
+    public class ActionKey<T1, T2>
     {
         public T1 TotalTran { get; set; }
         public T2 Description { get; set; }
 
-        public k(T1 TotalTran, T2 Description)
+        public ActionKey(T1 TotalTran, T2 Description)
         {
             this.TotalTran = TotalTran;
             this.Description = Description;
@@ -18,7 +18,7 @@ namespace pelreRex.Models
 
         public override bool Equals(object obj)
         {
-            k<T1, T2> other = obj as k<T1, T2>;
+            ActionKey<T1, T2> other = obj as ActionKey<T1, T2>;
             return other != null && EqualityComparer<T1>.Default.Equals(TotalTran, other.TotalTran) && EqualityComparer<T2>.Default.Equals(Description, other.Description);
         }
 
