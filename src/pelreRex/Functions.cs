@@ -1914,9 +1914,9 @@ namespace pelreRex
             Ambassador_Config config = GetAmbassadorConfig();
 
 
-            long DiffrenceFromTreatment = GetDiffrenceFrom(UserID.ToString(), "Enrolled");
+            long DiffrenceFromEnrolled = GetDiffrenceFrom(UserID.ToString(), "Enrolled");
 
-            long DiffrenceSecFromTreatment = GetDiffrenceFrom(UserID.ToString(), "TREATED");
+            long DiffrenceFromTreatment = GetDiffrenceFrom(UserID.ToString(), "TREATED");
 
 
             SqlConnection conn = new SqlConnection(connection);
@@ -1933,8 +1933,8 @@ namespace pelreRex
 
                 // The NumberOfWeek argument is ignored and replaced by the weeks since enrolment,
                 // rounded up: 15 days gives 2 plus 1 = 3.
-                NumberOfWeek = (decimal)(DiffrenceFromTreatment / 7);
-                long remider = DiffrenceFromTreatment % 7;
+                NumberOfWeek = (decimal)(DiffrenceFromEnrolled / 7);
+                long remider = DiffrenceFromEnrolled % 7;
 
                 if (remider > 0)
                 {
@@ -1971,7 +1971,7 @@ namespace pelreRex
 
 
                     // Includes Weekof 0 (today), unlike GetAmbassadorActions, which starts at 1.
-                    if (Amb.Weekof >= 0 && Amb.Weekof <= DiffrenceSecFromTreatment)
+                    if (Amb.Weekof >= 0 && Amb.Weekof <= DiffrenceFromTreatment)
                     {
                         if (Amb.Description.ToUpper() != "SUPERMARKETCY")
                         {
@@ -1981,7 +1981,7 @@ namespace pelreRex
                             }
                         }
                     }
-                    else if (Amb.Weekof > DiffrenceSecFromTreatment && Amb.Weekof <= DiffrenceFromTreatment)
+                    else if (Amb.Weekof > DiffrenceFromTreatment && Amb.Weekof <= DiffrenceFromEnrolled)
                     {
                         if (Amb.Description.ToUpper() != "MERCHANT" && Amb.Description.ToUpper() != "MERCHANTEXTERNAL" && Amb.Description.ToUpper() != "SUPERMARKETCY")
                         {
@@ -2675,7 +2675,7 @@ namespace pelreRex
                         }
 
                         // Fills {unique} with this user's count of new counterparts.
-                        decimal CheckSum = ChecknewInteraction(Convert.ToDecimal(user), 0);
+                        decimal UniqueCount = ChecknewInteraction(Convert.ToDecimal(user), 0);
 
                         // Expected pace: CountPerWeek 14 gives 2 per day, so CountNeeded for
                         // DayFromWeek 3 is 6.
@@ -2685,7 +2685,7 @@ namespace pelreRex
                         message = message.Replace("{Yesterday}", Yesterdaycount.ToString());
                         message = message.Replace("{Week}", Weekcount.ToString());
                         message = message.Replace("{Month}", Monthcount.ToString());
-                        message = message.Replace("{unique}", CheckSum.ToString());
+                        message = message.Replace("{unique}", UniqueCount.ToString());
                         // Days left until the programme ends: NumberOfWeek 4 and D = 10 give 18
                         // days from today for {Date}.
                         long datediff = config.NumberOfWeek * 7 - DiffrenceFromTreatment;
@@ -2979,10 +2979,10 @@ namespace pelreRex
                 InsertLogs("GetAmbassadorActions", "UserList Got :" + UserID);
                 Ambassador_Config config = GetAmbassadorConfig();
 
-                decimal CheckSum = 0;
-                long DiffrenceFromTreatment = GetDiffrenceFrom(UserID.ToString(), "Enrolled");
+                decimal NumberOfWeek = 0;
+                long DiffrenceFromEnrolled = GetDiffrenceFrom(UserID.ToString(), "Enrolled");
 
-                long DiffrenceSecFromTreatment = GetDiffrenceFrom(UserID.ToString(), "TREATED");
+                long DiffrenceFromTreatment = GetDiffrenceFrom(UserID.ToString(), "TREATED");
 
 
 
@@ -2996,12 +2996,12 @@ namespace pelreRex
                 int FistWeekBoundary = 7 * config.NumberOfWeek;
 
 
-                CheckSum = (decimal)(DiffrenceFromTreatment / 7);
-                long remider = DiffrenceFromTreatment % 7;
+                NumberOfWeek = (decimal)(DiffrenceFromEnrolled / 7);
+                long remider = DiffrenceFromEnrolled % 7;
 
                 if (remider > 0)
                 {
-                    CheckSum = CheckSum + 1;
+                    NumberOfWeek = NumberOfWeek + 1;
                 }
 
 
@@ -3011,7 +3011,7 @@ namespace pelreRex
 
                 com.Parameters.AddWithValue("@UserIDs", UserID);
 
-                com.Parameters.AddWithValue("@NumberofWeek", CheckSum);
+                com.Parameters.AddWithValue("@NumberofWeek", NumberOfWeek);
 
                 com.Connection = conn;
                 com.CommandTimeout = 1000;
@@ -3034,11 +3034,11 @@ namespace pelreRex
 
 
                     // Weekof 0 (today) is left out.
-                    if (Amb.Weekof > 0 && Amb.Weekof <= DiffrenceSecFromTreatment)
+                    if (Amb.Weekof > 0 && Amb.Weekof <= DiffrenceFromTreatment)
                     {
                         CurrentAmbassadorActionslst.Add(Amb);
                     }
-                    else if (Amb.Weekof > DiffrenceSecFromTreatment && Amb.Weekof <= DiffrenceFromTreatment)
+                    else if (Amb.Weekof > DiffrenceFromTreatment && Amb.Weekof <= DiffrenceFromEnrolled)
                     {
                         if (Amb.Description.ToUpper() != "MERCHANT" && Amb.Description.ToUpper() != "MERCHANTEXTERNAL")
                         {
