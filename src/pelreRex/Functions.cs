@@ -55,7 +55,6 @@ namespace pelreRex
             try
             {
                 string strNow = System.DateTime.Now.ToString("yyMMddHHmmss");
-                string appName = srvName;
                 SqlConnection logConn = new SqlConnection(Logsconnection);
 
                 string strQuery = "Insert into Ambassador_Logs(ApplicationName,FunctionName,Description,Date) Values(@ApplicationName,@FunctionName,@Description,@DateLog)";
@@ -70,7 +69,7 @@ namespace pelreRex
 
                 Cmd.CommandText = strQuery;
                 Cmd.Parameters.Clear();
-                Cmd.Parameters.AddWithValue("@ApplicationName", appName);
+                Cmd.Parameters.AddWithValue("@ApplicationName", srvName);
                 Cmd.Parameters.AddWithValue("@FunctionName", Function);
                 Cmd.Parameters.AddWithValue("@Description", Text);
                 Cmd.Parameters.AddWithValue("@DateLog", strNow);
@@ -99,7 +98,6 @@ namespace pelreRex
 
                 string strNow = System.DateTime.Now.ToString("yyMMddHHmmss");
 
-                string appName = srvName;
                 SqlConnection logConn = new SqlConnection(Logsconnection);
 
                 string strQuery = "Insert into Ambassador_Logs(ApplicationName,FunctionName,Description,Date) Values(@ApplicationName,@FunctionName,@Description,@DateLog)";
@@ -115,7 +113,7 @@ namespace pelreRex
 
                 Cmd.CommandText = strQuery;
                 Cmd.Parameters.Clear();
-                Cmd.Parameters.AddWithValue("@ApplicationName", appName);
+                Cmd.Parameters.AddWithValue("@ApplicationName", srvName);
                 Cmd.Parameters.AddWithValue("@FunctionName", FunctionName);
                 Cmd.Parameters.AddWithValue("@Description", exception.Message);
                 Cmd.Parameters.AddWithValue("@DateLog", strNow);
@@ -209,7 +207,7 @@ namespace pelreRex
                 }
                 conn.Open();
 
-                int i = Cmd.ExecuteNonQuery();
+                Cmd.ExecuteNonQuery();
                 conn.Close();
                 return true;
             }
@@ -339,7 +337,6 @@ namespace pelreRex
                                     else
                                     {
                                         bool previousPriorityServicesAreDown = false;
-                                        Predicate<WindowsServiceDescription> predicate = null;
                                         WindowsServiceDescription previousPriorityService = null;
                                         // A higher-numbered instance takes over only if every
                                         // lower-numbered priority that exists is also stale. The
@@ -349,12 +346,7 @@ namespace pelreRex
                                         // was.
                                         for (int i=1;i<curentService.priority; i++)
                                         {
-                                            // The lambda captures the loop variable i. It is right
-                                            // only because Find runs within the same iteration;
-                                            // stored and used later, it would see a different i.
-                                            predicate = s => s.priority == i;
-
-                                            previousPriorityService = Ambassador_Services_Descriptions.Find(predicate);
+                                            previousPriorityService = Ambassador_Services_Descriptions.Find(s => s.priority == i);
 
                                             if (previousPriorityService != null)
                                             {
@@ -415,7 +407,7 @@ namespace pelreRex
                                         // totals; for example 1 Days 2 Hours 5 minutes.
                                         not.body = "AutoSwitch Mode " + (config.srv_autoSwitch ? "ON" : "OFF") + " : Service " + service.srv_name + " not running since " + (System.DateTime.Now - service.srv_dateProcessed).Days + " Days " + (System.DateTime.Now - service.srv_dateProcessed).Hours + " Hours " + (System.DateTime.Now - service.srv_dateProcessed).Minutes + " minutes. Service " + srvName + " is turned ON instead at priority : " + curentService.priority;
 
-                                        not.date = System.DateTime.Now.ToString("yyyyMMddHHmmssfff"); ;
+                                        not.date = System.DateTime.Now.ToString("yyyyMMddHHmmssfff");
                                         not.module_name = "Ambassador";
                                         not.priority = 1;
 
@@ -450,7 +442,7 @@ namespace pelreRex
                                 not.subject = "Service Maintenance";
                                 not.body = "AutoSwitch Mode " + (config.srv_autoSwitch ? "ON" : "OFF") + " : Service " + service.srv_name + " not running since " + (System.DateTime.Now - service.srv_dateProcessed).Days + " Days " + (System.DateTime.Now - service.srv_dateProcessed).Hours + " Hours " + (System.DateTime.Now - service.srv_dateProcessed).Minutes + " minutes. Service " + service.srv_name + " status is currently " + service.srv_status;
 
-                                not.date = System.DateTime.Now.ToString("yyyyMMddHHmmssfff"); ;
+                                not.date = System.DateTime.Now.ToString("yyyyMMddHHmmssfff");
                                 not.module_name = "Ambassador";
                                 not.priority = 1;
 
@@ -491,7 +483,6 @@ namespace pelreRex
                 return doContinue;
 
             }
-            finally { }
 
         }
 
@@ -910,7 +901,6 @@ namespace pelreRex
             SqlCommand Cmd = null;
             SqlConnection conn = null;
             SqlDataReader rdr = null;
-            Ambassador_Config config = null;
             List<DynamicText> DynamicTextlst = new List<DynamicText>();
             try
             {
@@ -1264,7 +1254,7 @@ namespace pelreRex
 
                     SqlDataReader reader = cmd.ExecuteReader();
 
-                    if (!object.ReferenceEquals(reader, null))
+                    if (reader != null)
                     {
 
                         if (reader.HasRows && reader.Read())
@@ -1360,7 +1350,7 @@ namespace pelreRex
                     Push(Template, User);
 
                     // Restamping DateTreated starts the user's next programme cycle from now.
-                    UpdateUserList(User.ToString(), true);
+                    UpdateUserList(User, true);
 
 
 
@@ -1396,7 +1386,7 @@ namespace pelreRex
                 string strQuery = null;
                 bool HasError = false;
 
-                Boolean iserror = GetPreviousUserBalance(User.UserID.ToString());
+                GetPreviousUserBalance(User.UserID.ToString());
 
                 string strNow = System.DateTime.Now.ToString("yyMMddHHmmssfff");
 
@@ -1431,69 +1421,39 @@ namespace pelreRex
                 string Parameter29 = "@ErrCode";
 
 
-                int translast = LastTranId;
-                string params1 = Parameter1;
-                parameters.Add(params1, translast);
-                string params2 = Parameter2;
+                parameters.Add(Parameter1, LastTranId);
                 // TransimID is 15 timestamp digits plus 3 random ones, 18 digits in all. That
                 // still fits a long, which tops out at 19 digits.
-                parameters.Add(params2, strNow + GenerateRandomNumbers(3));
-                string params3 = Parameter3;
-                parameters.Add(params3, "InvitationToWallet");
-                string params4 = Parameter4;
-                parameters.Add(params4, "Approved");
-                string params5 = Parameter5;
-                parameters.Add(params5, 0);
-                string params6 = Parameter6;
-                parameters.Add(params6, User.UserID);
-                string params7 = Parameter7;
-                parameters.Add(params7, "");
-                string params9 = Parameter9;
-                parameters.Add(params9, "");
-                string params8 = Parameter8;
-                parameters.Add(params8, User.Name);
-                string params10 = Parameter10;
-                parameters.Add(params10, User.Account);
-                string params11 = Parameter11;
-                parameters.Add(params11, "");
-                string params12 = Parameter12;
-                parameters.Add(params12, User.MobileNo);
-                string params13 = Parameter13;
+                parameters.Add(Parameter2, strNow + GenerateRandomNumbers(3));
+                parameters.Add(Parameter3, "InvitationToWallet");
+                parameters.Add(Parameter4, "Approved");
+                parameters.Add(Parameter5, 0);
+                parameters.Add(Parameter6, User.UserID);
+                parameters.Add(Parameter7, "");
+                parameters.Add(Parameter9, "");
+                parameters.Add(Parameter8, User.Name);
+                parameters.Add(Parameter10, User.Account);
+                parameters.Add(Parameter11, "");
+                parameters.Add(Parameter12, User.MobileNo);
                 // Floors to whole cents before storing: 12.349 becomes 12.34, and -1.005 becomes
                 // -1.01. Amount, DrAmount and CrAmount all carry this same floored value.
-                parameters.Add(params13, (Math.Floor((Convert.ToDecimal(User.Amount)) * 100.00M) / 100.00M));
-                string params14 = Parameter14;
-                parameters.Add(params14, 0);
-                string params15 = Parameter15;
-                parameters.Add(params15, "EUR");
-                string params18 = Parameter18;
-                parameters.Add(params18, "EUR");
-                string params28 = Parameter28;
-                parameters.Add(params28, "EUR");
-                string params19 = Parameter19;
-                parameters.Add(params19, 0);
-                string params20 = Parameter20;
-                parameters.Add(params20, 0);
-                string params21 = Parameter21;
-                parameters.Add(params21, 0);
-                string params22 = Parameter22;
-                parameters.Add(params22, 0);
-                string params23 = Parameter23;
-                parameters.Add(params23, 5);
-                string params16 = Parameter16;
-                parameters.Add(params16, (Math.Floor((Convert.ToDecimal(User.Amount)) * 100.00M) / 100.00M));
-                string params17 = Parameter17;
-                parameters.Add(params17, (Math.Floor((Convert.ToDecimal(User.Amount)) * 100.00M) / 100.00M));
-                string params24 = Parameter24;
-                parameters.Add(params24, strNow);
-                string params25 = Parameter25;
-                parameters.Add(params25, "Embassador");
-                string params26 = Parameter26;
-                parameters.Add(params26, 0);
-                string params27 = Parameter27;
-                parameters.Add(params27, 0);
-                string params29 = Parameter29;
-                parameters.Add(params29, 0);
+                parameters.Add(Parameter13, (Math.Floor(User.Amount * 100.00M) / 100.00M));
+                parameters.Add(Parameter14, 0);
+                parameters.Add(Parameter15, "EUR");
+                parameters.Add(Parameter18, "EUR");
+                parameters.Add(Parameter28, "EUR");
+                parameters.Add(Parameter19, 0);
+                parameters.Add(Parameter20, 0);
+                parameters.Add(Parameter21, 0);
+                parameters.Add(Parameter22, 0);
+                parameters.Add(Parameter23, 5);
+                parameters.Add(Parameter16, (Math.Floor(User.Amount * 100.00M) / 100.00M));
+                parameters.Add(Parameter17, (Math.Floor(User.Amount * 100.00M) / 100.00M));
+                parameters.Add(Parameter24, strNow);
+                parameters.Add(Parameter25, "Embassador");
+                parameters.Add(Parameter26, 0);
+                parameters.Add(Parameter27, 0);
+                parameters.Add(Parameter29, 0);
 
 
 
@@ -1625,7 +1585,7 @@ namespace pelreRex
                     String par_Balance = "@Balance" + i;
 
                     parameters.Add(par_UserID, Userslst[i].UserID);
-                    parameters.Add(par_Balance, (Math.Floor((Convert.ToDecimal(Userslst[i].Amount)) * 100.00M) / 100.00M));
+                    parameters.Add(par_Balance, (Math.Floor(Userslst[i].Amount * 100.00M) / 100.00M));
                     // Parameter names carry the index (@UserID0, @Balance0, ...) so each statement
                     // in the batch binds its own values.
                     query = query + "update User_Balance set CrBalance+=" + par_Balance + " where UserID=" + par_UserID + ";";
@@ -1933,7 +1893,7 @@ namespace pelreRex
 
                 // The NumberOfWeek argument is ignored and replaced by the weeks since enrolment,
                 // rounded up: 15 days gives 2 plus 1 = 3.
-                NumberOfWeek = (decimal)(DiffrenceFromEnrolled / 7);
+                NumberOfWeek = DiffrenceFromEnrolled / 7;
                 long remider = DiffrenceFromEnrolled % 7;
 
                 if (remider > 0)
@@ -2002,7 +1962,7 @@ namespace pelreRex
 
                 InsertLogs("ChecknewInteration", "DiffrenceAmbassadorActionslst.Count(),config.NewInteraction: " + DiffrenceAmbassadorActionslst.Count() + "," + config.NewInteraction);
 
-                return (decimal)DiffrenceAmbassadorActionslst.Count();
+                return DiffrenceAmbassadorActionslst.Count();
 
 
 
@@ -2330,7 +2290,6 @@ namespace pelreRex
             try
             {
 
-                String UserIDorIban = "";
                 InsertLogs("getUserWalletByUserID", "START Parameters : userID : " + userID);
 
 
@@ -2862,7 +2821,7 @@ namespace pelreRex
                         listofInUserIDs = listofInUserIDs.Remove(listofInUserIDs.Length - 1);
                     }
                     InsertLogs("PushUserNotification", "TemplateFormlst: " + serializeToJSON(Template) + ",listofInUserIDs: " + listofInUserIDs);
-                    String result = Push(Template, listofInUserIDs);
+                    Push(Template, listofInUserIDs);
                 }
 
 
@@ -2896,8 +2855,6 @@ namespace pelreRex
 
                 string TimeStampCreated = DateTime.Now.ToString("yyMMddHHmmss");
 
-                Device[] devicelst = new Device[] { };
-
                 doNotification[] donotificationslst = new doNotification[] { };
                 string debugId = "0";
                 List<User_Master> LocalUsers = GetUsers(listofInUserIDs);
@@ -2924,7 +2881,7 @@ namespace pelreRex
                     {
                         donot.Type = "android";
                     }
-                    donot.UserID = users.UserID.ToString();
+                    donot.UserID = users.UserID;
 
                     Array.Resize(ref donotificationslst, donotificationslst.Length + 1);
                     donotificationslst[donotificationslst.Length - 1] = donot;
@@ -2944,7 +2901,7 @@ namespace pelreRex
 
                 // DateNotified must be stamped after sending; GetUserList relies on it to skip
                 // users already reminded today.
-                UpdateUserList(listofInUserIDs.ToString(), false);
+                UpdateUserList(listofInUserIDs, false);
 
                 return "1";
 
@@ -2980,9 +2937,9 @@ namespace pelreRex
                 Ambassador_Config config = GetAmbassadorConfig();
 
                 decimal NumberOfWeek = 0;
-                long DiffrenceFromEnrolled = GetDiffrenceFrom(UserID.ToString(), "Enrolled");
+                long DiffrenceFromEnrolled = GetDiffrenceFrom(UserID, "Enrolled");
 
-                long DiffrenceFromTreatment = GetDiffrenceFrom(UserID.ToString(), "TREATED");
+                long DiffrenceFromTreatment = GetDiffrenceFrom(UserID, "TREATED");
 
 
 
@@ -2996,7 +2953,7 @@ namespace pelreRex
                 int FistWeekBoundary = 7 * config.NumberOfWeek;
 
 
-                NumberOfWeek = (decimal)(DiffrenceFromEnrolled / 7);
+                NumberOfWeek = DiffrenceFromEnrolled / 7;
                 long remider = DiffrenceFromEnrolled % 7;
 
                 if (remider > 0)
@@ -3247,7 +3204,6 @@ namespace pelreRex
                 {
                     if (action.Description.ToUpper() == "MERCHANTEXTERNAL")
                     {
-                        Predicate<CustomizedMerchant> predicate = null;
                         List<CustomizedMerchant> customizedMerchants = null;
                         // long.Parse throws for a non-numeric TotalTran, which sends the whole
                         // call to the catch.
@@ -3257,9 +3213,6 @@ namespace pelreRex
                         if (info != null)
                         {
                             //Get Customized Merchant
-                            predicate = delegate (CustomizedMerchant cm) {
-                                return cm.MerchantID == info.ReceiverID;
-                            };
                             customizedMerchants = getCustomizedMerchants();
                             // The merchant table is reloaded for every external action.
                             CustomizedMerchant merchant = customizedMerchants.Where(o => o.MerchantID == info.ReceiverID).FirstOrDefault();

@@ -39,9 +39,4 @@ namespace pelreRex.Push
         public string Type { get; set; }
         public string UserID { get; set; }
     }
-
-    [XmlType(Namespace = "http://tempuri.org/")]
-    public class Device
-    {
-    }
 }
