@@ -2,8 +2,6 @@ using CyrolinFunction;
 using Models;
 using Newtonsoft.Json;
 using System;
-using System.Data;
-using System.Data.SqlClient;
 using System.Linq;
 using System.ServiceProcess;
 using System.Timers;
@@ -124,9 +122,6 @@ namespace pelreRex
         {
             // Disabled so a new tick cannot start while members are processed.
             timer.Enabled = false;
-            SqlCommand cmd = null;
-            SqlConnection con = null;
-            SqlDataReader dr = null;
             try
             {
                Ambassador_Config aConfig = this.function.GetAmbassadorConfig();
@@ -136,7 +131,7 @@ namespace pelreRex
                 if (aConfig.SendNotifications && ambNowTime.Hour >= aConfig.NotificationHour)
                 {
                     //Send Notification
-                    function.InsertLogs("AmbassadorProgram", "PushUserNotification at ".Insert("PushUserNotification at ".Length, ambNowTime.Hour.ToString()));
+                    function.InsertLogs("AmbassadorProgram", "PushUserNotification at " + ambNowTime.Hour);
                     function.PushUserNotification(aConfig);
                     function.InsertLogs("AmbassadorProgram", "Getting UserList");
                     string strOutOfUserList = "";
@@ -153,7 +148,7 @@ namespace pelreRex
                     // Targets for the whole period: e.g. 4 weeks at 4 per week gives 16
                     // transactions.
                     long UserTransactionPerMonth = aConfig.NumberOfWeek * aConfig.CountPerWeek;
-                    decimal UserAmountPerMonth = Convert.ToDecimal(aConfig.NumberOfWeek) * aConfig.AmountPerWeek;
+                    decimal UserAmountPerMonth = aConfig.NumberOfWeek * aConfig.AmountPerWeek;
                     List<Users> transuser = new List<Users>();
                     
                     foreach (string strUserID in listofUserIDs)
@@ -236,15 +231,14 @@ namespace pelreRex
                         {
                             if (function.ChecknewInteraction(Convert.ToDecimal(strUserID), 0) >= aConfig.NewInteraction)
                             {
-                                long a = c;
                                 Users userobj = new Users();
                                 userobj.UserID = Convert.ToDecimal(strUserID);
-                                // Integer division inside the parentheses: with
-                                // UserTransactionPerMonth 16 and a = 30, 2*(30-16)/16 = 1, so
+                                // Integer division: with
+                                // UserTransactionPerMonth 16 and c = 30, 2*(30-16)/16 = 1, so
                                 // Amount is 1.5x UserAmountPerMonth; Truncate has no effect since
                                 // the value is already whole. A zero target throws
                                 // DivideByZeroException.
-                                decimal Add = Convert.ToDecimal( (2 * (a - UserTransactionPerMonth) / UserTransactionPerMonth));
+                                decimal Add = 2 * (c - UserTransactionPerMonth) / UserTransactionPerMonth;
                                 Add = Math.Truncate(Add);
                                 // Each whole step of Add adds half the monthly amount; a below
                                 // target gives a negative or zero Add, lowering or keeping the
@@ -265,7 +259,7 @@ namespace pelreRex
                         }
                         // Every processed member is marked in the user list, whether rewarded or
                         // not.
-                        function.UpdateUserList(strUserID.ToString(), true);
+                        function.UpdateUserList(strUserID, true);
                     }
                     function.InsertLogs("PushUSerNotification", "strOutOfUserList: " + strOutOfUserList );
                     if (transuser.Count > 0)
@@ -304,7 +298,7 @@ namespace pelreRex
                             userlist.Add(model);
                         }
                         function.Push(userlist, strOutOfUserList);
-                        function.UpdateUserList(strOutOfUserList.ToString(), true);
+                        function.UpdateUserList(strOutOfUserList, true);
                         function.SetStatusAmbassadorProgram(strOutOfUserList, "Active");
                     }
                 }
@@ -316,17 +310,6 @@ namespace pelreRex
             catch (Exception ex)
             {
                 function.InsertErrorLogs("Error Log WorkProcess", ex.InnerException ?? ex);
-            }
-
-            finally
-            {
-                if (con != null)
-                {
-                    if (con.State == ConnectionState.Open)
-                    {
-                        con.Close();
-                    }
-                }
             }
         }
     }
