@@ -233,8 +233,8 @@ namespace pelreRex
                             {
                                 Users userobj = new Users();
                                 userobj.UserID = Convert.ToDecimal(strUserID);
-                                // Integer division: with
-                                // UserTransactionPerMonth 16 and c = 30, 2*(30-16)/16 = 1, so
+                                // Integer division: with UserTransactionPerMonth 16 and c = 30,
+                                // 2*(30-16)/16 = 1, so
                                 // Amount is 1.5x UserAmountPerMonth; Truncate has no effect since
                                 // the value is already whole. A zero target throws
                                 // DivideByZeroException.
